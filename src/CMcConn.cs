@@ -35,6 +35,12 @@ namespace Welvidor.Solribex
     readonly CSelectedDucts m_ducts;
     DuctType m_ductType;
 
+    public CMcConn()
+    {
+      m_unitData = new CExUnitData();
+      m_ducts = new CSelectedDucts();
+    }
+
     void disposeResources()
     {
       releaseResources();
@@ -71,6 +77,7 @@ namespace Welvidor.Solribex
       m_xmlFilePath = StaticUtils.getTempFileName();
       m_ddqPath = StaticUtils.getTempFileName();
       m_qpdPath = StaticUtils.getTempFileName();
+      m_qb = NativeQbase.open(m_ddqPath, m_qpdPath);
 
       string templateBase = Path.GetDirectoryName(GetType().Assembly.Location);
       m_templateFolder = templateBase + @"\FamilyTemplates";
@@ -131,33 +138,31 @@ namespace Welvidor.Solribex
         return false;
       }
       
-      // The values are appended as they stand, without URL encoding, so a credential or language
-      // containing '&' or '=' would split into extra query fields.
       string url = m_serverRootUrl + m_startPage + "?";
       url += "lang=";
-      url += m_language;
+      url += Uri.EscapeDataString(m_language ?? string.Empty);
       url += "&email=";
-      url += m_email;
+      url += Uri.EscapeDataString(m_email ?? string.Empty);
       url += "&passw=";
-      url += m_password;
+      url += Uri.EscapeDataString(m_password ?? string.Empty);
       url += "&hex=";
-      url += m_unitData.hexType;
+      url += Uri.EscapeDataString(m_unitData.hexType);
       url += "&supqv=";
-      url += m_ducts.supply.flow_ls;
+      url += Uri.EscapeDataString(m_ducts.supply.flow_ls);
       url += "&supdp=";
-      url += m_ducts.supply.pressureDrop_pa;
+      url += Uri.EscapeDataString(m_ducts.supply.pressureDrop_pa);
       url += "&exhqv=";
-      url += m_ducts.exhaust.flow_ls;
+      url += Uri.EscapeDataString(m_ducts.exhaust.flow_ls);
       url += "&exhdp=";
-      url += m_ducts.exhaust.pressureDrop_pa;
+      url += Uri.EscapeDataString(m_ducts.exhaust.pressureDrop_pa);
       url += "&outqv=";
-      url += m_ducts.outdoor.flow_ls;
+      url += Uri.EscapeDataString(m_ducts.outdoor.flow_ls);
       url += "&outdp=";
-      url += m_ducts.outdoor.pressureDrop_pa;
+      url += Uri.EscapeDataString(m_ducts.outdoor.pressureDrop_pa);
       url += "&extqv=";
-      url += m_ducts.extract.flow_ls;
+      url += Uri.EscapeDataString(m_ducts.extract.flow_ls);
       url += "&extdp=";
-      url += m_ducts.extract.pressureDrop_pa;
+      url += Uri.EscapeDataString(m_ducts.extract.pressureDrop_pa);
       url += "&mcsid=";
       url += m_sessionID;
       url += "&plugVers=";
@@ -308,6 +313,38 @@ namespace Welvidor.Solribex
         return true;
       }
       return false;
+    }
+
+    public bool insertUnit(Autodesk.Revit.ApplicationServices.Application app, UIDocument uiDoc)
+    {
+      Document doc = uiDoc.Document;
+      FamilySymbol ahuSymbol = CAhuFamilyCreator.createFamily(app, doc, m_qb, m_unitData, m_templateFolder);
+      List<FamilySymbol> symbols = new List<FamilySymbol>();
+      foreach (CExUnitData unit in m_unitData.components)
+      {
+        symbols.Add(CAhuFamilyCreator.createFamily(app, doc, m_qb, unit, m_templateFolder));
+      }
+
+      XYZ point;
+      try
+      {
+        point = uiDoc.Selection.PickPoint("Select insertion point, press ESC to cancel");
+      }
+      catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+      {
+        return false;
+      }
+
+      FamilyInstance ahu;
+      using (Transaction transaction = new Transaction(doc, "Place unit"))
+      {
+        transaction.Start();
+        ahu = doc.Create.NewFamilyInstance(point, ahuSymbol, uiDoc.ActiveView.GenLevel, StructuralType.NonStructural);
+        transaction.Commit();
+      }
+      List<MEPCurveType> ductTypes = getDuctSeriesList(doc, new List<Element> { ahu });
+      m_ductType = ductTypes.Count > 0 ? (DuctType)ductTypes[0] : null;
+      return placeComponents(app, uiDoc, ahu, symbols);
     }
 
     public bool checkValidView(UIDocument doc)
