@@ -52,7 +52,8 @@ class CExSelectServer
     // Flows not given take the supply flow. Decks carry 2.5 m/s, connections 5 m/s.
     Func<string, double> flow = key => number(key) > 0 ? number(key) : supply;
     double extract = flow("extqv"), outdoor = flow("outqv"), exhaust = flow("exhqv");
-    double deck = side(new[] { supply, extract, outdoor, exhaust }.Max(), 2.5) + 200, length = 2400 + 600 * Array.IndexOf(new[] { "Plate", "Counterflow" }, query["hex"]) + 600;
+    double deck = side(new[] { supply, extract, outdoor, exhaust }.Max(), 2.5) + 200;
+    double length = query["hex"] == "Counterflow" ? 3600 : (query["hex"] == "Plate" ? 3000 : 2400);
     string xml = new[] { "supdp", "extdp", "outdp", "exhdp" }.Any(key => number(key) > 300) ? "<Warning>A pressure drop is over 300 Pa</Warning>" : string.Empty;
     xml += "<Unit id='AHU1' description='Air handling unit' componentDistance='500'>" + part(length, deck, 0) + part(length, deck, deck) +
       connection("CONN_SUPPLY", length, deck, 1.5 * deck, 1, side(supply, 5), "C1 C2") + connection("CONN_OUTDOOR", 0, deck, 1.5 * deck, -1, side(outdoor, 5), "") +
