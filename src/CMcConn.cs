@@ -194,8 +194,10 @@ namespace Welvidor.Solribex
 
       try
       {
-        w = new WebClient();
-        w.DownloadFile(dataFromWebpage + ".xml", m_xmlFilePath);
+        using (w = new WebClient())
+        {
+          w.DownloadFile(dataFromWebpage + ".xml", m_xmlFilePath);
+        }
       }
       catch (WebException e1)
       {
@@ -431,7 +433,7 @@ namespace Welvidor.Solribex
             FamilySymbol symbol = null;
             foreach (FamilySymbol s in symbols)
             {
-              if (s.Name.Contains(componentId))
+              if (s.Name.Equals(componentId))
               {
                 symbol = s;
               }
@@ -526,10 +528,10 @@ namespace Welvidor.Solribex
                 success = false;
                 break;
               }
-              // Only multi-component chains look for an outgoing connector. It must face opposite
-              // conn2 and carry the same duct system type, and it becomes the reference for the
+              // Only multi-component chains with a conn2 look for an outgoing connector. It must face
+              // opposite conn2 and carry the same duct system type, and it becomes the reference for the
               // next component. If several match, the last one wins.
-              if (conn.componentIds.Count > 1)
+              if (conn.componentIds.Count > 1 && conn2 != null)
               {
                 foreach (Connector nextconn in instance.MEPModel.ConnectorManager.Connectors)
                 {
