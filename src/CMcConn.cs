@@ -266,12 +266,12 @@ namespace Welvidor.Solribex
 
     public bool selectImportFile()
     {
-      var openFD = new System.Windows.Forms.OpenFileDialog();
+      var openFD = new OpenFileDialog();
       openFD.InitialDirectory = "c:\\";
       openFD.Filter = "xml files (*.xml)|*.xml";
       openFD.RestoreDirectory = true;
 
-      if (openFD.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+      if (openFD.ShowDialog() == DialogResult.OK)
       {
         m_xmlFilePath = openFD.FileName;
         using (CXmlParser xmlParser = new CXmlParser())
