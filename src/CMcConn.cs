@@ -176,12 +176,12 @@ namespace Welvidor.Solribex
     {
       // The result is fetched from the server's temp folder under the session ID, with ".xml"
       // appended.
-      string dataFromWebpage = m_serverRootUrl + m_tempFolder + m_sessionID;
+      string resultUrl = m_serverRootUrl + m_tempFolder + m_sessionID;
       try
       {
         using (WebClient w = new WebClient())
         {
-          w.DownloadFile(dataFromWebpage + ".xml", m_xmlFilePath);
+          w.DownloadFile(resultUrl + ".xml", m_xmlFilePath);
         }
       }
       catch (WebException webEx)
